@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+// Starts the site through start.sh with tests/data.sql, and stops it after the tests.
+public class Site : IDisposable
+{
+    public const string Address = "http://127.0.0.1:8089";
+    readonly Process start;
+
+    public Site()
+    {
+        string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        var info = new ProcessStartInfo("bash", "start.sh tests/data.sql") { WorkingDirectory = root, UseShellExecute = false };
+        info.EnvironmentVariables["PORT"] = "8089";
+        start = Process.Start(info);
+        for (int tries = 0; ; tries++)
+        {
+            try
+            {
+                if (SiteTests.Browser().GetAsync("/BlackBox.aspx").Result.StatusCode == HttpStatusCode.Found)
+                    return;
+            }
+            catch (AggregateException) when (tries < 180 && !start.HasExited)
+            {
+            }
+            Thread.Sleep(1000);
+        }
+    }
+
+    public void Dispose()
+    {
+        Process.Start("kill", "-TERM " + start.Id).WaitForExit();
+        start.WaitForExit(30000);
+    }
+}
+
+public class SiteTests : IClassFixture<Site>
+{
+    public static HttpClient Browser()
+    {
+        var handler = new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() };
+        return new HttpClient(handler) { BaseAddress = new Uri(Site.Address) };
+    }
+
+    // Posts a page back as a browser does: its hidden fields, with the given names and values.
+    static HttpResponseMessage PostBack(HttpClient browser, string path, string page, params string[] fields)
+    {
+        var form = Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>()
+            .Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))).ToList();
+        for (int i = 0; i < fields.Length; i += 2)
+            form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
+        return browser.PostAsync(path, new FormUrlEncodedContent(form)).Result;
+    }
+
+    static HttpClient SignIn(string usercode)
+    {
+        HttpClient browser = Browser();
+        string page = browser.GetStringAsync("/Default.aspx").Result;
+        HttpResponseMessage answer = PostBack(browser, "/Default.aspx", page, "txtUserCode", usercode, "btnLogin", "Sign in");
+        Assert.Equal("/BlackBox.aspx", answer.Headers.Location.OriginalString);
+        return browser;
+    }
+
+    static string Scalar(string sql)
+    {
+        using (var con = new SqlConnection("Data Source=127.0.0.1,11433;User ID=blackbox;Password=blackbox"))
+        {
+            con.Open();
+            return Convert.ToString(new SqlCommand(sql, con).ExecuteScalar());
+        }
+    }
+
+    [Fact]
+    public void GuardSendsVisitorWithNoSessionToSignIn()
+    {
+        HttpResponseMessage answer = Browser().GetAsync("/BlackBox.aspx").Result;
+        Assert.Equal(HttpStatusCode.Found, answer.StatusCode);
+        Assert.Equal("/Default.aspx", answer.Headers.Location.OriginalString);
+    }
+}
