@@ -86,4 +86,29 @@ public class SiteTests : IClassFixture<Site>
         Assert.Equal(HttpStatusCode.Found, answer.StatusCode);
         Assert.Equal("/Default.aspx", answer.Headers.Location.OriginalString);
     }
+
+    [Fact]
+    public void HeaderOfStaffMemberShowsCommonCollegeNameColourPhotoAndPost()
+    {
+        HttpClient browser = SignIn("staff1");
+        string page = browser.GetStringAsync("/BlackBox.aspx").Result;
+        Assert.Contains(">SEC Engineering</span>", page);
+        Assert.Contains("background-color:#3366cc;", page);
+        Assert.Equal(2, Regex.Matches(page, "src=\"Handler/staffphoto.ashx\\?staff_code=S001\"").Count);
+        Assert.Contains(">Anitha R</span>", page);
+        Assert.Contains(">Professor</span>", page);
+        Assert.Contains(">CSE</span>", page);
+        byte[] photo = browser.GetByteArrayAsync("/Handler/staffphoto.ashx?staff_code=S001").Result;
+        Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0x00, 0xFF }, photo);
+    }
+
+    [Fact]
+    public void HeaderOfUserWithNoStaffCodeShowsCollegeNameDefaultColourAndFullName()
+    {
+        string page = SignIn("clerk").GetStringAsync("/BlackBox.aspx").Result;
+        Assert.Contains(">Sri Example College of Engineering</span>", page);
+        Assert.Contains("background-color:#06d995;", page);
+        Assert.Contains(">Ravi Kumar</span>", page);
+        Assert.DoesNotContain("staffphoto.ashx", page);
+    }
 }
