@@ -119,7 +119,7 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
                     {
                         HtmlGenericControl d1 = new HtmlGenericControl("li");
                         tabs1.Controls.Add(d1);
-                        tabs1.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
+                        tabs1.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
                         HtmlGenericControl myAnchor = new HtmlGenericControl("a");
                         myAnchor.Attributes.Add("target", "_blank");
                         myAnchor.Attributes.Add("href", Convert.ToString(dv[i]["PageName"]));
@@ -141,7 +141,7 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
                     {
                         HtmlGenericControl d1 = new HtmlGenericControl("li");
                         tabs2.Controls.Add(d1);
-                        tabs2.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
+                        tabs2.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
                         HtmlGenericControl myAnchor = new HtmlGenericControl("a");
                         myAnchor.Attributes.Add("target", "_blank");
                         myAnchor.Attributes.Add("href", Convert.ToString(dv[i]["PageName"]));
@@ -163,7 +163,7 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
                     {
                         HtmlGenericControl d1 = new HtmlGenericControl("li");
                         tabs3.Controls.Add(d1);
-                        tabs3.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
+                        tabs3.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
                         HtmlGenericControl myAnchor = new HtmlGenericControl("a");
                         myAnchor.Attributes.Add("target", "_blank");
                         myAnchor.Attributes.Add("href", Convert.ToString(dv[i]["PageName"]));
@@ -185,7 +185,7 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
                     {
                         HtmlGenericControl d1 = new HtmlGenericControl("li");
                         tabs4.Controls.Add(d1);
-                        tabs4.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
+                        tabs4.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 0px 15px 0px 15px;");
                         HtmlGenericControl myAnchor = new HtmlGenericControl("a");
                         myAnchor.Attributes.Add("target", "_blank");
                         myAnchor.Attributes.Add("href", Convert.ToString(dv[i]["PageName"]));

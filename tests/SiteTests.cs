@@ -111,4 +111,24 @@ public class SiteTests : IClassFixture<Site>
         Assert.Contains(">Ravi Kumar</span>", page);
         Assert.DoesNotContain("staffphoto.ashx", page);
     }
+
+    [Fact]
+    public void MenusListTheGroupsRightsAfterRegisteringTheReports()
+    {
+        string page = SignIn("staff1").GetStringAsync("/BlackBox.aspx").Result;
+        Assert.Contains("<li><a target=\"_blank\" href=\"BlackBox3.aspx\">Black Box 1</a></li><li><a target=\"_blank\" href=\"PostedHourReport.aspx\">Black Box 3</a></li></ul>", page);
+        Assert.Contains("<li><a target=\"_blank\" href=\"BatchMaster.aspx\">Batch Master</a></li></ul>", page);
+        Assert.DoesNotContain("OperationList", page);
+        Assert.DoesNotContain("ChartList", page);
+        Assert.Equal("Black Box 2", Scalar("select ReportName from Security_Rights_Details where Rights_Code='140002'"));
+        Assert.Equal("2", Scalar("select count(*) from Security_Rights_Details where Rights_Code in ('140001', '140004')"));
+    }
+
+    [Fact]
+    public void MenusOfUserWithNoGroupListTheUsersOwnRights()
+    {
+        string page = SignIn("clerk").GetStringAsync("/BlackBox.aspx").Result;
+        Assert.Contains("<a target=\"_blank\" href=\"TimeTableBlackBox.aspx\">Black Box 2</a>", page);
+        Assert.DoesNotContain("Black Box 1", page);
+    }
 }
