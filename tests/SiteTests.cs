@@ -131,4 +131,17 @@ public class SiteTests : IClassFixture<Site>
         Assert.Contains("<a target=\"_blank\" href=\"TimeTableBlackBox.aspx\">Black Box 2</a>", page);
         Assert.DoesNotContain("Black Box 1", page);
     }
+
+    [Fact]
+    public void SignOutRecordsTheTimeOutAndEndsTheSession()
+    {
+        HttpClient browser = SignIn("staff1");
+        string entry = Scalar("select max(entry_code) from user_entry where user_code='staff1'");
+        string page = browser.GetStringAsync("/BlackBox.aspx").Result;
+        string button = Regex.Match(page, "name=\"([^\"]*LinkButton1)\"").Groups[1].Value;
+        HttpResponseMessage answer = PostBack(browser, "/BlackBox.aspx", page, button + ".x", "5", button + ".y", "5");
+        Assert.Equal("/Default.aspx", answer.Headers.Location.OriginalString);
+        Assert.NotEqual("", Scalar("select time_out from user_entry where entry_code=" + entry));
+        Assert.Equal("/Default.aspx", browser.GetAsync("/BlackBox.aspx").Result.Headers.Location.OriginalString);
+    }
 }
