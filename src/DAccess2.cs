@@ -13,7 +13,7 @@ public class DAccess2
         {
             con.Open();
             object value = new SqlCommand(sql, con).ExecuteScalar();
-            return value == null ? "0" : Convert.ToString(value);
+            return value == null || value == DBNull.Value ? "0" : Convert.ToString(value);
         }
     }
 

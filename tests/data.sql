@@ -1,6 +1,7 @@
 insert into collinfo values ('13', 'Sri Example College of Engineering', 'SEC Engineering')
 insert into New_InsSettings values ('UseCommonCollegeCode', '1', 'staff1', '13')
 insert into user_color values ('staff1', '13', '#3366cc')
+insert into user_color values ('clerk', '13', NULL)
 insert into usermaster values ('staff1', 'Anitha R', '13', '7', 'S001')
 insert into usermaster values ('clerk', 'Ravi Kumar', '13', '', '')
 insert into stafftrans values ('S001', 'D1', 'DP1', 1)
