@@ -21,16 +21,16 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
         {
             Response.Redirect("~/Default.aspx");
         }
-        string usercodes = Convert.ToString(Session["group_code"]);
-        if (usercodes.Contains(";"))
+        string groupcode = Convert.ToString(Session["group_code"]);
+        if (groupcode.Contains(";"))
         {
-            string[] group_semi = usercodes.Split(';');
-            usercodes = group_semi[0].ToString();
+            string[] group_semi = groupcode.Split(';');
+            groupcode = group_semi[0].ToString();
         }
 
         if (Session["group_code"].ToString().Trim() != "" && Session["group_code"].ToString().Trim() != "0" && Session["group_code"].ToString().Trim() != "-1")
         {
-            grouporusercode = " group_code='" + SqlEscape(usercodes) + "'";
+            grouporusercode = " group_code='" + SqlEscape(groupcode) + "'";
         }
         else
         {
@@ -64,13 +64,13 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
             {
                 img_stfphoto.ImageUrl = "~/Handler/staffphoto.ashx?staff_code=" + Session["Staff_Code"];
                 imgstdphoto.ImageUrl = "~/Handler/staffphoto.ashx?staff_code=" + Session["Staff_Code"];
-                string desc = "";
+                string desigcode = "";
                 sql = "select desig_code from stafftrans where staff_code='" + SqlEscape(Convert.ToString(Session["Staff_Code"])) + "' and latestrec=1";
-                desc = da.GetFunction(sql);
-                if (desc != "" && desc != null)
+                desigcode = da.GetFunction(sql);
+                if (desigcode != "" && desigcode != null)
                 {
                     string desig = "";
-                    sql = "select dm.desig_name from desig_master dm where dm.desig_code='" + SqlEscape(desc.ToString()) + "' and collegecode='" + SqlEscape(Session["collegecode"].ToString()) + "'";
+                    sql = "select dm.desig_name from desig_master dm where dm.desig_code='" + SqlEscape(desigcode.ToString()) + "' and collegecode='" + SqlEscape(Session["collegecode"].ToString()) + "'";
                     desig = da.GetFunction(sql);
                     string staffname = "";
                     sql = "select staff_name from staffmaster where staff_code='" + SqlEscape(Convert.ToString(Session["staff_code"])) + "'";
