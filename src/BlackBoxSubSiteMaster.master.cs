@@ -25,7 +25,7 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
         if (groupcode.Contains(";"))
         {
             string[] group_semi = groupcode.Split(';');
-            groupcode = group_semi[0].ToString();
+            groupcode = group_semi[0];
         }
 
         if (Session["group_code"].ToString().Trim() != "" && Session["group_code"].ToString().Trim() != "0" && Session["group_code"].ToString().Trim() != "-1")
@@ -70,7 +70,7 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
                 if (desigcode != "" && desigcode != null)
                 {
                     string desig = "";
-                    sql = "select dm.desig_name from desig_master dm where dm.desig_code='" + SqlEscape(desigcode.ToString()) + "' and collegecode='" + SqlEscape(Session["collegecode"].ToString()) + "'";
+                    sql = "select dm.desig_name from desig_master dm where dm.desig_code='" + SqlEscape(desigcode) + "' and collegecode='" + SqlEscape(Session["collegecode"].ToString()) + "'";
                     desig = da.GetFunction(sql);
                     string staffname = "";
                     sql = "select staff_name from staffmaster where staff_code='" + SqlEscape(Convert.ToString(Session["staff_code"])) + "'";
@@ -79,9 +79,9 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
                         string dept = "";
                         sql = "select dt.dept_acronym from Department dt,stafftrans st where dt.Dept_code=st.dept_code and staff_code='" + SqlEscape(Convert.ToString(Session["staff_code"])) + "' and latestrec=1";
                         dept = da.GetFunction(sql);
-                        lbslstaffname.Text = Convert.ToString(staffname);
-                        lbldesignation.Text = Convert.ToString(desig);
-                        lbldept.Text = Convert.ToString(dept);
+                        lbslstaffname.Text = staffname;
+                        lbldesignation.Text = desig;
+                        lbldept.Text = dept;
                     }
                 }
 
@@ -92,7 +92,7 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
                 sql = "select full_name from usermaster where user_code='" + SqlEscape(Convert.ToString(Session["UserCode"])) + "'";
                 userName = da.GetFunction(sql);
 
-                lbslstaffname.Text = Convert.ToString(userName);
+                lbslstaffname.Text = userName;
             }
         }
 
@@ -101,7 +101,6 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
            
             EntryCheck();
             DataSet ds = new DataSet();
-            DataTable dt = new DataTable();
             DataView dv = new DataView();
             string strquery = string.Empty;
             strquery = "  select distinct HeaderName from Security_Rights_Details where Rights_Code in(select rights_code from security_user_right where " + grouporusercode + " ) and ModuleName='BlackBox'";
@@ -270,6 +269,6 @@ public partial class BlackBoxSubSiteMaster :System.Web.UI.MasterPage
 
     private static string SqlEscape(string value)
     {
-        return Convert.ToString(value).Replace("'", "''");
+        return value.Replace("'", "''");
     }
 }
